@@ -1,8 +1,9 @@
 /*
  * Stand-in for the Microsoft Access ODBC driver on Linux: the Access files are SQLite files here.
  * Only SQLDriverConnect is defined; it rewrites the Access "Dbq=" key to the SQLite driver's
- * "Database=" and forwards. Every other ODBC call resolves to the SQLite driver this library is
- * linked against. ODBC types are declared by hand so unixodbc-dev is not needed.
+ * "Database=", adds NoCreat=1 (Access does not create a missing file either) and forwards. Every
+ * other ODBC call resolves to the SQLite driver this library is linked against. ODBC types are
+ * declared by hand so unixodbc-dev is not needed.
  */
 #include <dlfcn.h>
 #include <stdlib.h>
@@ -46,7 +47,9 @@ SQLRETURN SQLDriverConnect(SQLHDBC hdbc, SQLHWND hwnd, SQLCHAR *in, SQLSMALLINT 
         }
         text[written++] = (char)in[i];
     }
-    text[written] = '\0';
+    if (written > 0 && text[written - 1] != ';')
+        text[written++] = ';';
+    memcpy(text + written, "NoCreat=1;", 11);
 
     SQLRETURN result = forward(hdbc, hwnd, (SQLCHAR *)text, SQL_NTS, out, out_max, out_len, completion);
     free(text);

@@ -8,7 +8,7 @@ namespace Zenvitor.SyncAgent.Models;
 /// </summary>
 public sealed record KdsReservation(
     string CompanyId,
-    string ReservationCode,
+    string ErpKey,
     string Status,
     DateTime ReservationAt,
     int People,
@@ -16,26 +16,18 @@ public sealed record KdsReservation(
     string CustomerName,
     string? CustomerPhone,
     string? CustomerEmail,
-    int? MesaId,
-    string? MesaCode,
-    string? MesaName,
-    int? SalaId,
-    string? SalaName,
+    int? AssignedTableId,
+    string? AssignedTableCode,
+    string? AssignedTableName,
+    int? RoomId,
+    string? RoomName,
     string? Preferences,
     string? Notes,
     string Source,
-    long? WebReservationId,
-    string WebErpId,
-    string? SyncUuid,
+    long? WebReservaId,
+    string WebErpKey,
+    string? ReplacesReservationId,
     bool Deleted);
-
-public sealed record ErpSala(
-    string ErpKey,
-    string Code,
-    string Name,
-    string? Description,
-    int Order,
-    bool Active);
 
 /// <summary>
 /// Unlike the kitchen-side record, an ERP booking always names a table.
@@ -51,9 +43,3 @@ public sealed record ErpReservation(
     int People,
     string Status);
 
-/// <summary>
-/// Pairs each ERP key with its own outcome, so one failing item does not hide the rest.
-/// </summary>
-public sealed record ErpUpsertResult(
-    string ErpKey,
-    SyncEntityResult Result);
