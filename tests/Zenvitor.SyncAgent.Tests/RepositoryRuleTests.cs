@@ -44,7 +44,7 @@ public sealed class RepositoryRuleTests
     }
 
     [Fact]
-    public async Task PendingPosRowsLeaveTheQueueWhenMarkedSyncedOrFailed()
+    public async Task PendingPosRowsLeaveTheQueueWhenMarkedSyncedAndStayInItWhenFailed()
     {
         var pos = await CreatePosDatabaseAsync(PosPending +
             "INSERT INTO salas (company_id, codigo, nome, sync_state) VALUES ('500123456-1', 'BAR', 'Bar', 'PENDING'), ('outra', 'X', 'Outra', 'PENDING');");
@@ -59,7 +59,7 @@ public sealed class RepositoryRuleTests
 
         Assert.Equal(new[] { "Terraço", "Bar" }, rooms.Select(room => room.Name));
         Assert.Equal(("T1", "Terraço"), (Assert.Single(tables).Code, tables[0].SalaName));
-        Assert.Empty(await repository.FetchPendingRoomsForErpAsync(CompanyId, None));
+        Assert.Equal(rooms[1].SalaId, Assert.Single(await repository.FetchPendingRoomsForErpAsync(CompanyId, None)).SalaId);
         Assert.Equal("SYNCED|ERROR|PENDING", await PosAsync(pos, "SELECT sync_state FROM salas ORDER BY id"));
         Assert.Equal(("SALA:9", "T1"), (reservation.RoomErpKey, reservation.AssignedTableCode));
         Assert.Equal(rooms[0].SalaId, map["SALA:9"]);

@@ -77,14 +77,7 @@ public sealed class SyncJobTests
     {
         var erp = CreateErp(ErpData);
         var pos = await CreatePosDatabaseAsync(PosPending);
-        var folder = NewFolder();
-        var environment = new Dictionary<string, string>
-        {
-            ["SyncAgent__Databases__PosWeb__ConnectionString"] = pos,
-            ["SyncAgent__Databases__Erp__ConnectionString"] = ErpConnectionString(erp)
-        };
-        File.WriteAllText(Path.Combine(folder, "appsettings.json"),
-            $$"""{ "SyncAgent": { "CompanyId": "{{CompanyId}}", "DryRun": true, "RunOnce": true, "EnableMasterDataSync": true, "Databases": { "Erp": { "Provider": "Odbc" } } } }""");
+        var (folder, environment) = DryRunOnceSettings(erp, pos);
 
         var dry = RunAgent(folder, environment);
         Assert.Equal(0, dry.ExitCode);
@@ -105,6 +98,32 @@ public sealed class SyncJobTests
         Assert.Equal(12, lines.Count);
         Assert.All(lines, line => Assert.Contains("Created=0; Updated=0;", line));
         Assert.Contains("SYNC ERP -> POS mesas: Created=0; Updated=0; Skipped=4", second.Output);
+    }
+
+    [Fact]
+    public async Task PosChangesToErpRowsAndRowsTheErpRefusedReachTheErpAndAreNotOverwritten()
+    {
+        var erp = CreateErp(ErpData + "CREATE TRIGGER refuse BEFORE INSERT ON RESERVA BEGIN SELECT RAISE(ABORT, 'refused'); END;");
+        var pos = await CreatePosDatabaseAsync(PosPending);
+        var (folder, environment) = DryRunOnceSettings(erp, pos);
+        environment["SyncAgent__DryRun"] = "false";
+        RunAgent(folder, environment);
+        Assert.Equal("ERROR", await PosAsync(pos, "SELECT sync_state FROM reservas WHERE cliente_nome = 'Marta Sousa'"));
+
+        await PosAsync(pos, "UPDATE reservas SET pessoas = 7, sync_state = 'PENDING' WHERE erp_key = 'RESERVA:1'; " +
+                            "UPDATE salas SET nome = 'Jardim', sync_state = 'PENDING' WHERE erp_key = 'SALA:2'");
+        Sqlite(erp, "DROP TRIGGER refuse");
+        var changed = RunAgent(folder, environment);
+        var again = RunAgent(folder, environment);
+
+        Assert.Contains("SYNC POS -> ERP reservas_erp: Created=1; Updated=1", changed.Output);
+        Assert.Equal("Jardim\n7\n7\n3", Sqlite(erp, "SELECT NOME FROM SALA WHERE ID = 2 UNION ALL SELECT PESSOAS FROM RESERVA WHERE ID = 1 " +
+                                                  "UNION ALL SELECT PESSOAS FROM KDS_RESERVA WHERE CHAVE = 'RESERVA:1' UNION ALL SELECT COUNT(*) FROM RESERVA"));
+        Assert.Equal("Jardim|7|RESERVA:3|SYNCED|SYNCED|SYNCED", await PosAsync(pos,
+            "SELECT nome FROM salas WHERE erp_key = 'SALA:2' UNION ALL SELECT pessoas FROM reservas WHERE erp_key = 'RESERVA:1' " +
+            "UNION ALL SELECT erp_key FROM reservas WHERE cliente_nome = 'Marta Sousa' UNION ALL SELECT DISTINCT sync_state FROM salas " +
+            "UNION ALL SELECT DISTINCT sync_state FROM mesas UNION ALL SELECT DISTINCT sync_state FROM reservas"));
+        Assert.All(again.Output.Split('\n').Where(line => line.Contains("SYNC ")), line => Assert.Contains("Created=0; Updated=0;", line));
     }
 
     [Fact]
@@ -134,5 +153,20 @@ public sealed class SyncJobTests
         Assert.Contains("Sync step ERP connection probe failed.", unreachable.Output);
         Assert.Equal("0|PENDING|PENDING", await PosAsync(pos, "SELECT COUNT(*) FROM categorias UNION ALL SELECT sync_state FROM salas UNION ALL SELECT sync_state FROM reservas"));
         Assert.Equal("2\n0", Sqlite(erp, "SELECT COUNT(*) FROM SALA UNION ALL SELECT COUNT(*) FROM KDS_RESERVA"));
+    }
+
+    /// <summary>
+    /// A settings folder for one dry pass with master data on; the environment names both databases.
+    /// </summary>
+    private static (string Folder, Dictionary<string, string> Environment) DryRunOnceSettings(string erp, string pos)
+    {
+        var folder = NewFolder();
+        File.WriteAllText(Path.Combine(folder, "appsettings.json"),
+            $$"""{ "SyncAgent": { "CompanyId": "{{CompanyId}}", "DryRun": true, "RunOnce": true, "EnableMasterDataSync": true, "Databases": { "Erp": { "Provider": "Odbc" } } } }""");
+        return (folder, new Dictionary<string, string>
+        {
+            ["SyncAgent__Databases__PosWeb__ConnectionString"] = pos,
+            ["SyncAgent__Databases__Erp__ConnectionString"] = ErpConnectionString(erp)
+        });
     }
 }
