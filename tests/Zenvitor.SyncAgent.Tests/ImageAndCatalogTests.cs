@@ -12,12 +12,13 @@ using static Zenvitor.SyncAgent.Tests.AgentFixture;
 namespace Zenvitor.SyncAgent.Tests;
 
 /// <summary>
-/// Product images against the FTP server named by SyncAgent__ProductImageFtpSync__Host, Username and
-/// Password (a real one on loopback), and the POS catalogue snapshot worker.
+/// Product images against the FTP server named by SyncAgent__ProductImageFtpSync__Host, Port (21 if
+/// unset), Username and Password (a real one on loopback), and the POS catalogue snapshot worker.
 /// </summary>
 public sealed class ImageAndCatalogTests
 {
     private static readonly CancellationToken None = CancellationToken.None;
+    private static readonly int FtpPort = int.Parse(Environment.GetEnvironmentVariable("SyncAgent__ProductImageFtpSync__Port") ?? "21");
 
     [Fact]
     public async Task TheCycleUploadsImagesNamedAfterErpProductsSetsThemInThePosAndThenSendsNothing()
@@ -164,6 +165,7 @@ public sealed class ImageAndCatalogTests
         {
             Enabled = true,
             Host = Environment.GetEnvironmentVariable("SyncAgent__ProductImageFtpSync__Host") ?? "",
+            Port = FtpPort,
             Username = Environment.GetEnvironmentVariable("SyncAgent__ProductImageFtpSync__Username") ?? "",
             Password = Environment.GetEnvironmentVariable("SyncAgent__ProductImageFtpSync__Password") ?? "",
             RemoteDirectory = remote,
@@ -188,7 +190,7 @@ public sealed class ImageAndCatalogTests
 
     private static string Ftp(string path, string method, byte[]? upload = null)
     {
-        var request = (FtpWebRequest)WebRequest.Create(new UriBuilder("ftp", Environment.GetEnvironmentVariable("SyncAgent__ProductImageFtpSync__Host"), 21, path + (method == WebRequestMethods.Ftp.ListDirectory ? "/" : "")).Uri);
+        var request = (FtpWebRequest)WebRequest.Create(new UriBuilder("ftp", Environment.GetEnvironmentVariable("SyncAgent__ProductImageFtpSync__Host"), FtpPort, path + (method == WebRequestMethods.Ftp.ListDirectory ? "/" : "")).Uri);
         request.Method = method;
         request.Credentials = new NetworkCredential(
             Environment.GetEnvironmentVariable("SyncAgent__ProductImageFtpSync__Username"),
