@@ -409,6 +409,9 @@ internal sealed class SyncSetupWizardForm : Form
 
     private void Apply()
     {
+        // Checked again here: a failed Apply clears the password, and a retry from this page must
+        // not configure the service without one.
+        ValidateServiceStep();
         SyncSetupPlan plan = new()
         {
             Company = SelectedCompany(),
@@ -461,8 +464,7 @@ internal sealed class SyncSetupWizardForm : Form
         finally
         {
             // The password is cleared after every attempt, successful or not. A retry therefore
-            // needs the password typed again, and ValidateServiceStep enforces that when going
-            // through page 3 again.
+            // needs the password typed again on page 3, and ValidateServiceStep enforces that.
             _servicePassword.Clear();
             _next.Enabled = true;
             _back.Enabled = true;
