@@ -13,7 +13,8 @@ namespace Zenvitor.SyncAgent.Tests;
 
 /// <summary>
 /// Product images against the FTP server named by SyncAgent__ProductImageFtpSync__Host, Port (21 if
-/// unset), Username and Password (a real one on loopback), and the POS catalogue snapshot worker.
+/// unset), Username and Password (a real one on loopback, TLS required), and the POS catalogue
+/// snapshot worker.
 /// </summary>
 public sealed class ImageAndCatalogTests
 {
@@ -192,16 +193,18 @@ public sealed class ImageAndCatalogTests
     {
         var request = (FtpWebRequest)WebRequest.Create(new UriBuilder("ftp", Environment.GetEnvironmentVariable("SyncAgent__ProductImageFtpSync__Host"), FtpPort, path + (method == WebRequestMethods.Ftp.ListDirectory ? "/" : "")).Uri);
         request.Method = method;
+        request.EnableSsl = true;
         request.Credentials = new NetworkCredential(
             Environment.GetEnvironmentVariable("SyncAgent__ProductImageFtpSync__Username"),
             Environment.GetEnvironmentVariable("SyncAgent__ProductImageFtpSync__Password"));
+        // The asynchronous calls, as the agent makes them: .NET 10's synchronous ones mishandle TLS.
         if (upload is not null)
         {
-            using var stream = request.GetRequestStream();
+            using var stream = request.GetRequestStreamAsync().GetAwaiter().GetResult();
             stream.Write(upload);
         }
 
-        using var response = request.GetResponse();
+        using var response = request.GetResponseAsync().GetAwaiter().GetResult();
         using var reader = new StreamReader(response.GetResponseStream());
         return reader.ReadToEnd();
     }

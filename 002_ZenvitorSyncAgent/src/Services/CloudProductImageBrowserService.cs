@@ -219,6 +219,8 @@ public sealed class CloudProductImageBrowserService
     private void Configure(FtpWebRequest request)
     {
         request.Credentials = new NetworkCredential(_options.Username, _options.Password);
+        // Explicit TLS, as for the uploads: no credentials or images in clear text.
+        request.EnableSsl = true;
         request.UseBinary = true;
         request.UsePassive = true;
         request.KeepAlive = false;

@@ -1,3 +1,6 @@
+// A repeat of MasterDataSyncService.cs, kept in the repository only: never compiled, so the class is
+// not defined twice.
+#if false
 using Zenvitor.SyncAgent.Configuration;
 using Zenvitor.SyncAgent.Data;
 using Zenvitor.SyncAgent.Models;
@@ -228,3 +231,4 @@ public sealed class MasterDataSyncService
         report.Add("produto_modificadores", result);
     }
 }
+#endif

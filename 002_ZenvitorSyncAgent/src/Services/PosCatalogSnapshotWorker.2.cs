@@ -1,3 +1,6 @@
+// A repeat of PosCatalogSnapshotWorker.cs, kept in the repository only: never compiled, so the class is
+// not defined twice.
+#if false
 using Zenvitor.PosGourmet.Infrastructure;
 using Zenvitor.SyncAgent.Configuration;
 using Microsoft.Extensions.Hosting;
@@ -136,3 +139,4 @@ public sealed class PosCatalogSnapshotWorker : BackgroundService
         }
     }, stoppingToken);
 }
+#endif

@@ -1,3 +1,6 @@
+// A repeat of PosToErpSyncService.cs, kept in the repository only: never compiled, so the class is
+// not defined twice.
+#if false
 using Zenvitor.SyncAgent.Configuration;
 using Zenvitor.SyncAgent.Data;
 using Zenvitor.SyncAgent.Models;
@@ -78,8 +81,16 @@ public sealed class PosToErpSyncService
             {
                 _logger.LogError(ex, "Could not sync POS room {SalaId} ({Name}) to ERP.", room.SalaId, room.Name);
                 result = result.Add(new SyncEntityResult(0, 0, 1));
-                if (!_options.DryRun)
-                    await _posWeb.MarkRoomSyncErrorAsync(companyId, room.SalaId, cancellationToken);
+                // A failing error mark is logged too, so the remaining rooms and the tables still run.
+                try
+                {
+                    if (!_options.DryRun)
+                        await _posWeb.MarkRoomSyncErrorAsync(companyId, room.SalaId, cancellationToken);
+                }
+                catch (Exception markException)
+                {
+                    _logger.LogError(markException, "Could not mark POS room {SalaId} as failed.", room.SalaId);
+                }
             }
         }
 
@@ -107,11 +118,19 @@ public sealed class PosToErpSyncService
             {
                 _logger.LogError(ex, "Could not sync POS table {MesaId} ({Code}) to ERP.", table.MesaId, table.Code);
                 result = result.Add(new SyncEntityResult(0, 0, 1));
-                if (!_options.DryRun)
-                    await _posWeb.MarkTableSyncErrorAsync(companyId, table.MesaId, cancellationToken);
+                try
+                {
+                    if (!_options.DryRun)
+                        await _posWeb.MarkTableSyncErrorAsync(companyId, table.MesaId, cancellationToken);
+                }
+                catch (Exception markException)
+                {
+                    _logger.LogError(markException, "Could not mark POS table {MesaId} as failed.", table.MesaId);
+                }
             }
         }
 
         report.Add("mesas", result);
     }
 }
+#endif

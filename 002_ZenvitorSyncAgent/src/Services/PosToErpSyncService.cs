@@ -86,8 +86,16 @@ public sealed class PosToErpSyncService
                 // If marking the POS row fails after the ERP upsert has already been counted, the
                 // same room is also counted here as skipped.
                 result = result.Add(new SyncEntityResult(0, 0, 1));
-                if (!_options.DryRun)
-                    await _posWeb.MarkRoomSyncErrorAsync(companyId, room.SalaId, cancellationToken);
+                // A failing error mark is logged too, so the remaining rooms and the tables still run.
+                try
+                {
+                    if (!_options.DryRun)
+                        await _posWeb.MarkRoomSyncErrorAsync(companyId, room.SalaId, cancellationToken);
+                }
+                catch (Exception markException)
+                {
+                    _logger.LogError(markException, "Could not mark POS room {SalaId} as failed.", room.SalaId);
+                }
             }
         }
 
@@ -116,8 +124,15 @@ public sealed class PosToErpSyncService
                 // A failed table counts as one skip and, outside a dry run, is marked as an error
                 // in the POS.
                 result = result.Add(new SyncEntityResult(0, 0, 1));
-                if (!_options.DryRun)
-                    await _posWeb.MarkTableSyncErrorAsync(companyId, table.MesaId, cancellationToken);
+                try
+                {
+                    if (!_options.DryRun)
+                        await _posWeb.MarkTableSyncErrorAsync(companyId, table.MesaId, cancellationToken);
+                }
+                catch (Exception markException)
+                {
+                    _logger.LogError(markException, "Could not mark POS table {MesaId} as failed.", table.MesaId);
+                }
             }
         }
 

@@ -368,6 +368,12 @@ public sealed class ProductImageFtpSyncService
 
     private static bool PathMatchesErpDatabase(string erpDbPath, string dbPath, string dbFile)
     {
+        // A subkey without a database path matches nothing, so the search goes on to the next one.
+        if (string.IsNullOrWhiteSpace(dbPath) && string.IsNullOrWhiteSpace(dbFile))
+        {
+            return false;
+        }
+
         var full = Path.GetFullPath(Path.Combine(dbPath, dbFile));
         return string.Equals(Path.GetFullPath(erpDbPath), full, StringComparison.OrdinalIgnoreCase);
     }
@@ -440,8 +446,10 @@ public sealed class ProductImageFtpSyncService
                 return new Dictionary<string, ImageFingerprint>(StringComparer.OrdinalIgnoreCase);
             }
 
-            return JsonSerializer.Deserialize<Dictionary<string, ImageFingerprint>>(File.ReadAllText(cachePath)) ??
-                new Dictionary<string, ImageFingerprint>(StringComparer.OrdinalIgnoreCase);
+            var loaded = JsonSerializer.Deserialize<Dictionary<string, ImageFingerprint>>(File.ReadAllText(cachePath));
+            return loaded is null
+                ? new Dictionary<string, ImageFingerprint>(StringComparer.OrdinalIgnoreCase)
+                : new Dictionary<string, ImageFingerprint>(loaded, StringComparer.OrdinalIgnoreCase);
         }
         catch
         {
@@ -525,6 +533,8 @@ public sealed class ProductImageFtpSyncService
         var request = (FtpWebRequest)WebRequest.Create(BuildFtpUri(imageOptions, remoteFileName));
         request.Method = WebRequestMethods.Ftp.UploadFile;
         request.Credentials = new NetworkCredential(imageOptions.Username, imageOptions.Password);
+        // Explicit TLS, so the credentials and the images never travel in clear text.
+        request.EnableSsl = true;
         request.UseBinary = true;
         request.UsePassive = true;
         request.KeepAlive = false;
@@ -588,6 +598,7 @@ public sealed class ProductImageFtpSyncService
     private static void ConfigureFtpRequest(FtpWebRequest request, ProductImageFtpSyncOptions imageOptions)
     {
         request.Credentials = new NetworkCredential(imageOptions.Username, imageOptions.Password);
+        request.EnableSsl = true;
         request.UseBinary = true;
         request.UsePassive = true;
         request.KeepAlive = false;

@@ -66,19 +66,24 @@ public sealed class ReservationSyncService
 
         foreach (var reservation in reservations)
         {
+            var webDone = false;
             // A failure on one reservation is caught here so the loop carries on with the next
             // one.
             try
             {
                 webResult = webResult.Add(await _posWeb.UpsertReservationFromErpAsync(companyId, reservation, _options.DryRun, cancellationToken));
+                webDone = true;
                 kdsResult = kdsResult.Add(await _erp.UpsertKdsReservationAsync(BuildKdsReservation(companyId, reservation), _options.DryRun, cancellationToken));
             }
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Could not sync ERP reservation for table {MesaId} to POS/KDS.", reservation.MesaId);
-                // Every failure, including one from the KDS upsert, is counted only in the web
-                // tally as a result of (0, 0, 1), so the KDS totals show no failures.
-                webResult = webResult.Add(new SyncEntityResult(0, 0, 1));
+                // The failure is counted as (0, 0, 1) in the tally of the step that threw: the KDS
+                // one once the web upsert has been counted, the web one otherwise.
+                if (webDone)
+                    kdsResult = kdsResult.Add(new SyncEntityResult(0, 0, 1));
+                else
+                    webResult = webResult.Add(new SyncEntityResult(0, 0, 1));
             }
         }
 
@@ -123,11 +128,16 @@ public sealed class ReservationSyncService
             {
                 _logger.LogError(ex, "Could not sync POS reservation {ReservaId} to ERP/KDS.", reservation.ReservaId);
                 erpResult = erpResult.Add(new SyncEntityResult(0, 0, 1));
-                if (!_options.DryRun)
+                try
                 {
                     // Marks the reservation as failed in the web POS; if this call itself throws,
-                    // the exception leaves the loop and ends the run.
-                    await _posWeb.MarkReservationSyncErrorAsync(companyId, reservation.ReservaId, cancellationToken);
+                    // that is logged and the loop goes on with the next reservation.
+                    if (!_options.DryRun)
+                        await _posWeb.MarkReservationSyncErrorAsync(companyId, reservation.ReservaId, cancellationToken);
+                }
+                catch (Exception markException)
+                {
+                    _logger.LogError(markException, "Could not mark POS reservation {ReservaId} as failed.", reservation.ReservaId);
                 }
             }
         }
