@@ -69,7 +69,7 @@ internal static class AgentFixture
         var name = "zenvitor_test_" + Guid.NewGuid().ToString("N")[..12];
         await PosAsync(builder.ConnectionString, $"CREATE DATABASE {name}");
         builder.Database = name;
-        await PosAsync(builder.ConnectionString, File.ReadAllText(Path.Combine(RepositoryRoot, "002_ZenvitorSyncAgent", "sql", "posweb.sql")) + inserts);
+        await PosAsync(builder.ConnectionString, File.ReadAllText(Path.Combine(RepositoryRoot, "Zenvitor.SyncAgent", "sql", "posweb.sql")) + inserts);
         return builder.ConnectionString;
     }
 

@@ -5,7 +5,7 @@ namespace Zenvitor.SyncAgent.Tray.Tests;
 
 public sealed class SyncSetupServiceTests
 {
-    private static readonly string InstallDirectory = Path.Combine(TrayFixture.RepositoryRoot, "002_ZenvitorSyncAgent");
+    private static readonly string InstallDirectory = Path.Combine(TrayFixture.RepositoryRoot, "Zenvitor.SyncAgent");
 
     [Fact]
     public void ApplyWritesTheCompanySettingsThenKeepsABackupAndRegistersTheService()
