@@ -13,4 +13,4 @@ public sealed record ErpProduct(
     decimal TaxRate,
     decimal Stock,
     bool Active,
-    System.Collections.Generic.IReadOnlyList<string>? KitchenDestinations = null);
+    IReadOnlyList<string>? KitchenDestinations = null);

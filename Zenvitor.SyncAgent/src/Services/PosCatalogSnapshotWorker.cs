@@ -31,7 +31,7 @@ public sealed class PosCatalogSnapshotWorker : BackgroundService
     /// The loop runs on the thread pool, so the synchronous export calls do not block the caller of
     /// ExecuteAsync.
     /// </summary>
-    protected override Task ExecuteAsync(System.Threading.CancellationToken stoppingToken)
+    protected override Task ExecuteAsync(CancellationToken stoppingToken)
         => Task.Run(async () =>
         {
             var settings = _options.PosCatalog;

@@ -1,4 +1,5 @@
 using Microsoft.Win32;
+using System.Data.Common;
 using System.Data.Odbc;
 using System.Globalization;
 
@@ -220,7 +221,7 @@ internal static class CompanyCatalogService
         return connection;
     }
 
-    private static string ReadString(System.Data.Common.DbDataReader reader, string column)
+    private static string ReadString(DbDataReader reader, string column)
     {
         var index = reader.GetOrdinal(column);
         return reader.IsDBNull(index)
@@ -232,7 +233,7 @@ internal static class CompanyCatalogService
     /// NULL becomes 0, which both callers treat as an id to skip or as invalid; a non-numeric value
     /// throws.
     /// </summary>
-    private static int ReadInt(System.Data.Common.DbDataReader reader, string column)
+    private static int ReadInt(DbDataReader reader, string column)
     {
         var index = reader.GetOrdinal(column);
         return reader.IsDBNull(index)
