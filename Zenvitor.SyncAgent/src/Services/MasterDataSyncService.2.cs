@@ -157,7 +157,7 @@ public sealed class MasterDataSyncService
             {
                 _logger.LogWarning("Skipping table {TableCode}: room {RoomCode} is not mapped.", table.Code, table.SalaCode);
                 // A table whose room cannot be resolved counts as one skip and is not sent.
-                result = result.Add(new SyncEntityResult(0, 0, 1));
+                result = result.Add(SyncValues.Skipped);
                 continue;
             }
 

@@ -164,7 +164,7 @@ public sealed class MasterDataSyncService
             if (salaId == 0)
             {
                 _logger.LogWarning("Skipping table {TableCode}: room {RoomCode} is not mapped.", table.Code, table.SalaCode);
-                result = result.Add(new SyncEntityResult(0, 0, 1));
+                result = result.Add(SyncValues.Skipped);
                 continue;
             }
             result = result.Add(await _posWeb.UpsertTableAsync(connection, companyId, table, salaId, _options.DryRun, cancellationToken));

@@ -80,7 +80,7 @@ public sealed class PosToErpSyncService
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Could not sync POS room {SalaId} ({Name}) to ERP.", room.SalaId, room.Name);
-                result = result.Add(new SyncEntityResult(0, 0, 1));
+                result = result.Add(SyncValues.Skipped);
                 // A failing error mark is logged too, so the remaining rooms and the tables still run.
                 try
                 {
@@ -117,7 +117,7 @@ public sealed class PosToErpSyncService
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Could not sync POS table {MesaId} ({Code}) to ERP.", table.MesaId, table.Code);
-                result = result.Add(new SyncEntityResult(0, 0, 1));
+                result = result.Add(SyncValues.Skipped);
                 try
                 {
                     if (!_options.DryRun)

@@ -85,7 +85,7 @@ public sealed class PosToErpSyncService
                 _logger.LogError(ex, "Could not sync POS room {SalaId} ({Name}) to ERP.", room.SalaId, room.Name);
                 // If marking the POS row fails after the ERP upsert has already been counted, the
                 // same room is also counted here as skipped.
-                result = result.Add(new SyncEntityResult(0, 0, 1));
+                result = result.Add(SyncValues.Skipped);
                 // A failing error mark is logged too, so the remaining rooms and the tables still run.
                 try
                 {
@@ -123,7 +123,7 @@ public sealed class PosToErpSyncService
                 _logger.LogError(ex, "Could not sync POS table {MesaId} ({Code}) to ERP.", table.MesaId, table.Code);
                 // A failed table counts as one skip and, outside a dry run, is marked as an error
                 // in the POS.
-                result = result.Add(new SyncEntityResult(0, 0, 1));
+                result = result.Add(SyncValues.Skipped);
                 try
                 {
                     if (!_options.DryRun)

@@ -56,7 +56,7 @@ public sealed class ProductImageFtpSyncService
             _logger.LogWarning("Product image FTP sync skipped. Local directory does not exist: {LocalDirectory}", localDirectory);
             // A missing folder is reported as one skipped item rather than an error, so the host
             // keeps running.
-            return new SyncEntityResult(0, 0, 1);
+            return SyncValues.Skipped;
         }
 
         ValidateFtpOptions(imageOptions);
@@ -97,7 +97,7 @@ public sealed class ProductImageFtpSyncService
             // skipped. With ForceUpload the cache is ignored and every selected file is sent.
             if (!imageOptions.ForceUpload && cache.TryGetValue(cacheKey, out var cached) && cached.Equals(fingerprint))
             {
-                result = result.Add(new SyncEntityResult(0, 0, 1));
+                result = result.Add(SyncValues.Skipped);
                 continue;
             }
 
@@ -106,7 +106,7 @@ public sealed class ProductImageFtpSyncService
             if (_options.DryRun)
             {
                 _logger.LogInformation("DRY-RUN image FTP upload: {LocalFile} -> {RemoteFileName}", file.FullName, remoteFileName);
-                result = result.Add(new SyncEntityResult(0, 1, 0));
+                result = result.Add(SyncValues.Updated);
                 continue;
             }
 
@@ -139,7 +139,7 @@ public sealed class ProductImageFtpSyncService
                 }
                 else
                 {
-                    result = result.Add(new SyncEntityResult(0, 1, 0));
+                    result = result.Add(SyncValues.Updated);
                 }
 
                 // The cache is only updated after the upload and the optional product update
@@ -155,7 +155,7 @@ public sealed class ProductImageFtpSyncService
                 _logger.LogWarning(ex, "Could not upload product image {LocalFile} to FTP.", file.FullName);
                 // Upload and update failures are counted as skipped, so the final "Skipped/errors"
                 // mixes both cases.
-                result = result.Add(new SyncEntityResult(0, 0, 1));
+                result = result.Add(SyncValues.Skipped);
             }
         }
 
@@ -229,14 +229,14 @@ public sealed class ProductImageFtpSyncService
 
             if (hasExistingLocalImage)
             {
-                result = result.Add(new SyncEntityResult(0, 0, 1));
+                result = result.Add(SyncValues.Skipped);
                 continue;
             }
 
             if (_options.DryRun)
             {
                 _logger.LogInformation("DRY-RUN image FTP download: {RemoteFileName} -> {LocalFile}", remoteFileName, localFilePath);
-                result = result.Add(new SyncEntityResult(1, 0, 0));
+                result = result.Add(SyncValues.Created);
                 continue;
             }
 
@@ -255,13 +255,13 @@ public sealed class ProductImageFtpSyncService
                 // Caching the restored file by its full path lets the next upload run treat it as
                 // unchanged instead of sending it back.
                 cache[file.FullName] = ImageFingerprint.From(file);
-                result = result.Add(new SyncEntityResult(1, 0, 0));
+                result = result.Add(SyncValues.Created);
                 _logger.LogInformation("Downloaded product image {ProductCode} from FTP to {LocalFile}.", productCode, localFilePath);
             }
             catch (Exception ex)
             {
                 _logger.LogWarning(ex, "Could not download product image {RemoteFileName} from FTP.", remoteFileName);
-                result = result.Add(new SyncEntityResult(0, 0, 1));
+                result = result.Add(SyncValues.Skipped);
             }
             finally
             {

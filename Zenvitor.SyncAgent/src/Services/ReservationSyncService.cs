@@ -78,12 +78,12 @@ public sealed class ReservationSyncService
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Could not sync ERP reservation for table {MesaId} to POS/KDS.", reservation.MesaId);
-                // The failure is counted as (0, 0, 1) in the tally of the step that threw: the KDS
+                // The failure is counted as one skip in the tally of the step that threw: the KDS
                 // one once the web upsert has been counted, the web one otherwise.
                 if (webDone)
-                    kdsResult = kdsResult.Add(new SyncEntityResult(0, 0, 1));
+                    kdsResult = kdsResult.Add(SyncValues.Skipped);
                 else
-                    webResult = webResult.Add(new SyncEntityResult(0, 0, 1));
+                    webResult = webResult.Add(SyncValues.Skipped);
             }
         }
 
@@ -127,7 +127,7 @@ public sealed class ReservationSyncService
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Could not sync POS reservation {ReservaId} to ERP/KDS.", reservation.ReservaId);
-                erpResult = erpResult.Add(new SyncEntityResult(0, 0, 1));
+                erpResult = erpResult.Add(SyncValues.Skipped);
                 try
                 {
                     // Marks the reservation as failed in the web POS; if this call itself throws,
