@@ -171,7 +171,7 @@ public sealed class CloudProductImageBrowserService
         // A line matching neither the Unix nor the Windows listing format is taken as a bare name.
         // It counts as a directory unless it has a built-in image extension.
         var trimmed = line.Trim();
-        return new RemoteEntry(trimmed, IsImageExtension(Path.GetExtension(trimmed)) is false);
+        return new RemoteEntry(trimmed, !IsImageExtension(Path.GetExtension(trimmed)));
     }
 
     /// <summary>
@@ -199,11 +199,11 @@ public sealed class CloudProductImageBrowserService
         {
             host = parsedHost.Host;
         }
-        var directoryLeaf = _options.RemoteDirectory.Trim().Replace('\\', '/').Trim('/');
-        var relativeLeaf = relativePath.Replace('\\', '/').Trim('/');
+        var remoteDirectory = _options.RemoteDirectory.Trim().Replace('\\', '/').Trim('/');
+        var relative = relativePath.Replace('\\', '/').Trim('/');
         // Each segment is escaped separately so that '/' stays a separator while spaces and '#' in
         // names are encoded.
-        var remote = string.Join('/', new[] { directoryLeaf, relativeLeaf }
+        var remote = string.Join('/', new[] { remoteDirectory, relative }
             .Where(value => value.Length > 0)
             .SelectMany(value => value.Split('/').Select(Uri.EscapeDataString)));
         // A listing URI needs a trailing slash so the server treats the last segment as a
@@ -212,8 +212,7 @@ public sealed class CloudProductImageBrowserService
         {
             remote += "/";
         }
-        var uri = new UriBuilder("ftp", host, _options.Port) { Path = "/" + remote };
-        return uri.Uri;
+        return new UriBuilder("ftp", host, _options.Port) { Path = "/" + remote }.Uri;
     }
 
     private void Configure(FtpWebRequest request)

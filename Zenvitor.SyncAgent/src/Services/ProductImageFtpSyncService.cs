@@ -274,7 +274,7 @@ public sealed class ProductImageFtpSyncService
         }
 
         // Restored fingerprints are saved so they are not uploaded again.
-        SaveCache(ResolveCachePath(imageOptions), cache);
+        SaveCache(cachePath, cache);
         _logger.LogInformation(
             "Product image FTP recovery completed. Downloaded={Created}; Existing/errors={Skipped}.",
             result.Created,
@@ -483,11 +483,9 @@ public sealed class ProductImageFtpSyncService
 
         // Example: companyId "7" and code "A 1" with the default pattern give "7-A_1.png". The
         // placeholders match case-insensitively.
-        var result = pattern
+        return pattern
             .Replace("{companyId}", SanitizeRemoteToken(companyId), StringComparison.OrdinalIgnoreCase)
             .Replace("{code}", SanitizeRemoteToken(productCode), StringComparison.OrdinalIgnoreCase);
-
-        return result;
     }
 
     private static string SanitizeRemoteToken(string value)

@@ -200,7 +200,7 @@ public sealed class ReservationSyncService
         // Deleted flag still set.
         return new(
             CompanyId: reservation.CompanyId,
-            ErpKey: string.IsNullOrWhiteSpace(reservation.ErpKey) ? $"WEB_RESERVA:{reservation.ReservaId}" : reservation.ErpKey!,
+            ErpKey: string.IsNullOrWhiteSpace(reservation.ErpKey) ? $"WEB_RESERVA:{reservation.ReservaId}" : reservation.ErpKey,
             Status: reservation.Deleted ? "CANCELED" : reservation.Status,
             ReservationAt: reservation.ReservationAt,
             People: reservation.People <= 0 ? 2 : reservation.People,
